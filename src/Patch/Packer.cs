@@ -54,7 +54,7 @@ internal class BgiChsPacker
                 writer.Write(payload);
                 writer.Write(Encoding.ASCII.GetBytes("BGICHS4!"));
                 writer.Write((long)launcher.Length);
-                writer.Write((long)payload.LongLength);
+                writer.Write(payload.LongLength);
                 writer.Write(hasher.ComputeHash(payload));
             }
             return 0;
