@@ -71,7 +71,7 @@ internal class BgiChsLauncher
         {
             if (fs.Length < 56) throw new IOException("补丁文件不完整");
             fs.Position = fs.Length - 56;
-            if (Encoding.ASCII.GetString(br.ReadBytes(8)) != Magic) throw new IOException("补丁数据缺失");
+            if (Encoding.ASCII.GetString(br.ReadBytes(Magic.Length)) != Magic) throw new IOException("补丁数据缺失");
             long offset = br.ReadInt64(), length = br.ReadInt64();
             string expected = BitConverter.ToString(br.ReadBytes(32)).Replace("-", "").ToLowerInvariant();
             if (offset < 1 || length < 1 || length > 1L << 30 || offset > fs.Length - 56 || length != fs.Length - 56 - offset)
