@@ -41,7 +41,7 @@ cp -r "$T/orig" "$T/game2"; mkdir "$T/elsewhere"; ln -s "$T/elsewhere" "$T/game2
 pack "$T/game2/patch.exe"
 run mono "$T/game2/patch.exe" --prepare-only
 check "symlinked cache" '[ $rc = 1 ] && [[ $out == *目录联接或符号链接* ]] && [ -z "$(ls "$T/elsewhere")" ]'
-run xvfb-run -a bash -c 'timeout 60 mono "$1" & timeout 30 xdotool search --sync --name "^Demo" windowfocus key Return; wait $!' _ "$T/game2/patch.exe"
+run xvfb-run -a bash -c 'timeout 60 mono "$1" & timeout 30 xdotool search --sync --onlyvisible --name "^Demo" windowfocus key Return && wait $!' _ "$T/game2/patch.exe"
 check "error box" '[ $rc = 1 ]'
 
 mkdir -p "$T/patch2"; echo x > "$T/patch2/a:b.txt"
